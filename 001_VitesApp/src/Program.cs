@@ -28,7 +28,7 @@ internal static class Program
         {
             // Makes awaits inside the app resume on the UI dispatcher thread.
             SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            _ = new App();
+            new App();
         });
     }
 

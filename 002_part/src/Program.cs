@@ -92,8 +92,8 @@ switch (command)
             if (!result.Exists) continue;
             // Only recycle-bin categories count toward the movable total. Other modes are listed
             // but add nothing.
-            if (category.Mode == CleanupMode.MoveToRecycleBin) safe += result.Bytes;
-            Console.WriteLine($"{Col(category.Title, 30)}{Col(Format.Bytes(result.Bytes), 12)}{Col($"{result.ItemCount} öğe", 12)}{category.Risk.Title()}{(category.Mode == CleanupMode.ReportOnly ? " (yalnızca göster)" : "")}");
+            if (category.Mode == CleanupMode.RecycleContents) safe += result.Bytes;
+            Console.WriteLine($"{Col(category.Title, 30)}{Col(Format.Bytes(result.Bytes), 12)}{Col($"{result.ItemCount} öğe", 12)}{category.Risk.Title()}{(category.Mode == CleanupMode.ShowOnly ? " (yalnızca göster)" : "")}");
         }
         Console.WriteLine($"\nGeri Dönüşüm Kutusu'na güvenle taşınabilecek: {Format.Bytes(safe)}");
         var bin = RecycleBin.FreeSpace(Path.GetPathRoot(Environment.SystemDirectory));

@@ -1,5 +1,3 @@
-using Vites.Core.Artifacts;
-
 namespace Vites.Core;
 
 /// <summary>Bir temizlik kaleminin risk derecesi. Arayüzde renk olarak görünür.</summary>

@@ -37,12 +37,9 @@ public static class CommandLine
                 if (end < 0 && expanded.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
                     end = expanded.Length - ext.Length;
                 // A match at position zero has no file name before the extension, so it is not
-                // taken as a path.
-                if (end > 0)
-                {
+                // taken as a path. The earliest match across all extensions wins.
+                if (end > 0 && (first is null || end + ext.Length < first.Length))
                     first = expanded[..(end + ext.Length)];
-                    break;
-                }
             }
             path = first ?? (expanded.Contains(' ') ? expanded[..expanded.IndexOf(' ')] : expanded);
         }

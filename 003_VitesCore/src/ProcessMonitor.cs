@@ -94,19 +94,19 @@ public sealed class ProcessMonitor
             var name = NameWithoutExtension(r.ImageName, r.Pid);
 
             result.Add(new RunningProcess(
-                Pid: r.Pid,
+                Id: r.Pid,
                 CreateTime: r.CreateTime,
                 Name: name,
                 Description: identity.Description,
                 Path: identity.Path,
                 CpuPercent: percent,
                 MemoryBytes: r.PrivateWorkingSet,
-                Threads: r.Threads,
-                Handles: r.Handles,
+                ThreadCount: r.Threads,
+                HandleCount: r.Handles,
                 SessionId: r.SessionId,
-                OwnedByCurrentUser: identity.OwnedByCurrentUser,
+                IsOwnedByCurrentUser: identity.OwnedByCurrentUser,
                 IsSystem: IsSystem(r.Pid, r.SessionId, identity.Path),
-                Service: KnownServices.Lookup(name)));
+                KnownService: KnownServices.Lookup(name)));
         }
 
         // Drop cached identity for processes that have exited, so the map does not grow unbounded.

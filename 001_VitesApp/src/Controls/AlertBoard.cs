@@ -90,8 +90,8 @@ public sealed class AlertBoard : Grid
 
         (string Text, Section To)? target = alert.Action switch
         {
-            AlertAction.GoCleanup => ("Temizlik'e git", Section.Cleanup),
-            AlertAction.GoProcesses => ("Süreçler'e git", Section.Processes),
+            AlertAction.Cleanup => ("Temizlik'e git", Section.Cleanup),
+            AlertAction.Processes => ("Süreçler'e git", Section.Processes),
             _ => null,
         };
         // A button appears only when the action maps to a page and a navigate callback was given.

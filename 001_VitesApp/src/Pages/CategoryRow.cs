@@ -35,7 +35,7 @@ sealed class CategoryRow : Grid
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Microsoft.UI.Xaml.Thickness(0, 2, 0, 0),
         };
-        _bytes = K.Text("", 13, Token.Fg, bold: true);
+        _bytes = K.Text("", 13, Token.Fg, semibold: true);
         _bar = new MeterBar { Width = 90 };
         _count = K.Text("", 11, Token.Muted);
         _ring = new ProgressRing { Width = 16, Height = 16, IsActive = false };
@@ -65,9 +65,9 @@ sealed class CategoryRow : Grid
         Children.Add(icon);
 
         var titles = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        titles.Children.Add(K.Text(category.Title, 13.5, Token.Fg, bold: true));
+        titles.Children.Add(K.Text(category.Title, 13.5, Token.Fg, semibold: true));
         titles.Children.Add(new StatusChip(category.Risk.Title(), safe ? Token.Accent : Token.Cyan));
-        if (category.Mode == CleanupMode.InspectOnly)
+        if (category.Mode == CleanupMode.ShowOnly)
             titles.Children.Add(new StatusChip("yalnızca gösterir", Token.Muted));
         var detail = K.Text(category.Detail, 11.5, Token.Muted);
         detail.TextWrapping = TextWrapping.Wrap;
@@ -137,7 +137,7 @@ sealed class CategoryRow : Grid
         _check.IsEnabled = _store.IsSelectable(_category) && !_store.IsCleaning;
         _check.IsChecked = _store.Selected.Contains(_category.Id);
         _updating = false;
-        ToolTipService.SetToolTip(_check, _category.Mode == CleanupMode.InspectOnly
+        ToolTipService.SetToolTip(_check, _category.Mode == CleanupMode.ShowOnly
             ? "Bu kategori yalnızca gösterilir; Göster ile Gezgin'de açıp kendin karar ver." : null);
     }
 }

@@ -32,7 +32,7 @@ public sealed class CleanupPage : UserControl
     private readonly TextBlock _cleanable = Text("—", 26, Kadran.Token.Fg, true);
     private readonly TextBlock _selected = Text("—", 18, Kadran.Token.Signal, true);
     private readonly ProgressRing _progress = new() { IsActive = false, Width = 18, Height = 18 };
-    private readonly Button _clean = PageParts.Button("Seçilenleri Geri Dönüşüm Kutusu'na taşı", glyph: "\uE74D", primary: true);
+    private readonly Button _clean = PageParts.Button("Seçilenleri Geri Dönüşüm Kutusu'na taşı", glyph: "\uE74D", accent: true);
     private readonly Button _selectSafe = PageParts.Button("Güvenlileri seç", glyph: "\uE73A");
     private readonly Button _rescan = PageParts.Button("Yeniden tara", glyph: "\uE72C");
     private readonly StackPanel _rows = new();
@@ -82,7 +82,7 @@ public sealed class CleanupPage : UserControl
         {
             // The loop never runs on an empty list, so [^1] is only read when at least one
             // category exists.
-            var row = new CategoryRow(category, _store, isLast: category == _store.Categories[^1]);
+            var row = new CategoryRow(category, _store, last: category == _store.Categories[^1]);
             // Keyed by Id. A repeated Id would replace the earlier entry, leaving that row on
             // screen but never updated.
             _rowById[category.Id] = row;

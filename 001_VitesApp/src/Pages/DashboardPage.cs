@@ -36,7 +36,7 @@ public sealed class DashboardPage : UserControl
     {
         _store = store;
 
-        _host = Text("", 26, Token.Fg, bold: true);
+        _host = Text("", 26, Token.Fg, semibold: true);
         _hardware = Text("", 12.5, Token.Muted);
         _thermalChip = new StatusChip("", Token.Ok);
         // The chip shows the store's refresh interval in whole seconds.
@@ -283,7 +283,7 @@ public sealed class DashboardPage : UserControl
     // --- Disk ---
 
     private readonly StatusChip _diskChip = new("", Token.Ok);
-    private readonly TextBlock _diskFree = Text("—", 30, Token.Fg, bold: true);
+    private readonly TextBlock _diskFree = Text("—", 30, Token.Fg, semibold: true);
     private readonly LinearMeter _diskBar = new(18, 400, 0.9, false, 5);
     private readonly StatRow _diskUsed = new("Kullanılan", Token.Fg);
     private readonly StatRow _diskTotal = new("Toplam", Token.Faint);

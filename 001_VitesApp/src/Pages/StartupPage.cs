@@ -114,9 +114,9 @@ public sealed class StartupPage : UserControl
     private static readonly (string Title, string Detail, string Glyph, StartupItemKind[] Kinds, string Empty)[] Groups = {
         ("Bu kullanıcı", "Görev Yöneticisi'nin Başlangıç sekmesiyle aynı ayar. Kapatınca kayıt ya da " +
          "kısayol silinmez, Windows yalnızca çalıştırmaz; bir sonraki oturum açılışında geçerli olur.", "\uE77B",
-         new[] { StartupItemKind.RunKey, StartupItemKind.StartupFolder }, "Bu kullanıcı için başlangıç öğesi yok."),
+         new[] { StartupItemKind.UserRun, StartupItemKind.UserStartupFolder }, "Bu kullanıcı için başlangıç öğesi yok."),
         ("Tüm kullanıcılar", "Her oturumda çalışır. Değiştirmek yönetici izni ister; Vites yalnızca gösterir.", "\uE716",
-         new[] { StartupItemKind.LocalMachineRunKey, StartupItemKind.ShellFolder }, "Tüm kullanıcılar için başlangıç öğesi yok."),
+         new[] { StartupItemKind.MachineRun, StartupItemKind.CommonStartupFolder }, "Tüm kullanıcılar için başlangıç öğesi yok."),
         ("Zamanlanmış görevler", "Oturum açılışında ya da sistem başlangıcında tetiklenen, Microsoft'a ait " +
          "olmayan görevler.", "\uE823",
          new[] { StartupItemKind.ScheduledTask }, "Üçüncü parti başlangıç görevi yok."),
