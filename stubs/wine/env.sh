@@ -16,6 +16,11 @@ if [ ! -f "$WINEPREFIX/system.reg" ]; then
   wineboot -i 2>/dev/null
   wine winecfg -v win10
   wineserver -w
+  # Wine links Desktop, Documents, Downloads ... to the Linux home; on Windows they are folders of
+  # their own.
+  for link in "$WINEPREFIX"/drive_c/users/*/*; do
+    if [ -L "$link" ]; then rm "$link" && mkdir "$link"; fi
+  done
 fi
 
 # Debian's Wine on Arm runs only arm64 Windows programs.
