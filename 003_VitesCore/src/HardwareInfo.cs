@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Vites.Core.Native;
 
@@ -27,7 +28,7 @@ public sealed record HardwareInfo(
             Read(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString"),
             CountPhysicalCores() is > 0 and var cores ? cores : logical,
             logical,
-            SystemMetrics.Memory().Total,
+            TotalMemory(),
             ReadOsVersion());
     }
 
@@ -41,6 +42,12 @@ public sealed record HardwareInfo(
             name = name.Replace("Windows 10", "Windows 11");
         string display = Read(key, "DisplayVersion");
         return string.Join(' ', new[] { name, display, build.Length > 0 ? $"(derleme {build})" : "" }.Where(s => s.Length > 0));
+    }
+
+    private static ulong TotalMemory()
+    {
+        var status = new NativeMethods.MemoryStatusEx { Length = (uint)Marshal.SizeOf<NativeMethods.MemoryStatusEx>() };
+        return NativeMethods.GlobalMemoryStatusEx(ref status) ? status.TotalPhys : 0;
     }
 
     private static unsafe int CountPhysicalCores()
