@@ -26,7 +26,7 @@ public sealed class StartupScanner
             RunKey(items, Registry.LocalMachine, "HKLM", StartupItemKind.MachineRun);
             Folder(items, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Registry.LocalMachine,
                 StartupItemKind.CommonStartupFolder);
-            //TMP ScheduledTasks(items);
+            ScheduledTasks(items);
             Services(items);
         }
 
