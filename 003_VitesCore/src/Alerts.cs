@@ -83,7 +83,7 @@ public static class Alerts
             alerts.Add(new SystemAlert(
                 AlertSource.Cpu,
                 AlertLevel.Warning,
-                $"İşlemci yükü %{Percent(snapshot.Cpu.Total)}.",
+                $"İşlemci yükü %{Percent(sustainedCpu ?? snapshot.Cpu.Total)}.",
                 "Yükü hangi sürecin yaptığını Süreçler ekranında görebilirsin.",
                 AlertAction.Processes));
         }

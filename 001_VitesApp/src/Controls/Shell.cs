@@ -27,7 +27,7 @@ public static class Shell
     {
         try
         {
-            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception e) when (e is Win32Exception or InvalidOperationException) { }
     }

@@ -73,7 +73,8 @@ public sealed class ProcessStore
         {
             // İlk örneğe en az bu kadar CPU zamanı biriksin; sonraki örnekler
             // asıl 3 sn periyoduna girince gerçek anlık değerleri verir.
-            _last = await Task.Run(_monitor.Sample);
+            try { _last = await Task.Run(_monitor.Sample); }
+            catch (Exception) { } // örnekleme ara ara patlayabiliyor; RefreshAsync yeniden dener
             if (generation != _generation) return;
             // Shows the list right away, even though its CPU values are not yet instantaneous.
             Apply();

@@ -298,6 +298,8 @@ public sealed class Gauge : Grid
         _shown = _target = min;
         SizeChanged += (_, _) => Invalidate();
         Unloaded += (_, _) => StopAnimation(); // o quadro corria para sempre com o utilizador noutra página
+        // A stopped animation left the pointer between two values: on return it shows the target.
+        Loaded += (_, _) => { if (_shown != _target) { _shown = _target; Redraw(all: false); } };
     }
 
     // A caixa de envolvimento está centrada na origem: por omissão um quadrado de lado
@@ -317,7 +319,7 @@ public sealed class Gauge : Grid
     public static Gauge Bar(double min = 0, double max = 100, bool vertical = false, double length = 400,
         Thickness? padding = null)
     {
-        var p = padding ?? new Thickness(0, 16, 0, 16);
+        var p = padding ?? (vertical ? new Thickness(16, 0, 16, 0) : new Thickness(0, 16, 0, 16));
         var half = length / 2;
         // as duas direções partilham o centro da caixa.
         var box = vertical
