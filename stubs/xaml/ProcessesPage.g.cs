@@ -1,4 +1,4 @@
-// Stand-in for the XAML compiler's output for 001_VitesApp/src/Pages/ProcessesPage.xaml, compiled
+// Stand-in for the XAML compiler's output for Vites.App/src/Pages/ProcessesPage.xaml, compiled
 // only off Windows, where the XAML compiler cannot run. On Windows the real generated code is used.
 using Microsoft.UI;
 using Microsoft.UI.Text;
