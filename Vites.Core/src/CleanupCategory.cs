@@ -30,7 +30,7 @@ public static class CleanupRiskExtensions
 /// <summary>
 /// Temizlik ekranındaki bir satır.
 /// </summary>
-/// <param name="Id">Motorların kendi dilinde istediği kimlik (<see cref="CleanupIds"/>).</param>
+/// <param name="Id">Motorların kendi dilinde istediği kimlik (<see cref="CleanupScanner.Categories"/>).</param>
 /// <param name="Title">Arayüzdeki başlık.</param>
 /// <param name="Detail">Ne işe yaradığı; tam olarak gösterilir.</param>
 /// <param name="Icon">Segoe MDL2 glifi. <c>\u…</c> çıkışı biçimindedir.</param>

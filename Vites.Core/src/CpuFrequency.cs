@@ -44,7 +44,7 @@ public sealed record CpuFrequency(uint CurrentMhz, uint MaxMhz, uint LimitMhz)
     /// <summary>
     /// <see cref="LimitMhz"/> as a 0..1 fraction of <see cref="MaxMhz"/>.
     /// A value at 1.0 means no throttling; smaller values drive
-    /// the <c>CPU_FREQ_THROTTLING</c> signal in <see cref="PcHealthAnalyzer"/>.
+    /// the <see cref="ThermalLevel"/> set in <see cref="SystemMetrics.Thermal"/>.
     /// </summary>
     public double LimitFraction => MaxMhz == 0 ? 1.0 : Math.Min(1.0, (double)LimitMhz / MaxMhz);
 }

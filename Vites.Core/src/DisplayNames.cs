@@ -1,6 +1,6 @@
 namespace Vites.Core;
 
-/// <summary>UI etiketleri — Core'da tutulur ki MainViewModel ile AlertEvaluator aynı soru soruyor
+/// <summary>UI etiketleri — Core'da tutulur ki DashboardPage ile Alerts aynı soru soruyor
 /// olsun, iki ayrı metin tablosu zamanla ıraksar.</summary>
 public static class DisplayNames
 {

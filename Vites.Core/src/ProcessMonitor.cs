@@ -77,7 +77,7 @@ public sealed class ProcessMonitor
                 // elapsed on 8 cores gives 80,000,000, and a process that used 20,000,000 of CPU
                 // time shows 25%.
                 percent = Math.Clamp(
-                    (double)(cpu100ns - prior.CpuTime100ns) / (double)(elapsed.Ticks * cores) * 100.0, 0, 100);
+                    (double)(cpu100ns - prior.CpuTime100ns) / (elapsed.Ticks * cores) * 100.0, 0, 100);
             }
 
             var key = (r.Pid, r.CreateTime);

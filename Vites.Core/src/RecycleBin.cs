@@ -44,7 +44,7 @@ public static class RecycleBin
         }
 
         using RegistryKey? registry = Registry.CurrentUser.OpenSubKey(
-            Volume + id);
+            VolumeKey + id);
         // With NukeOnDelete set, deletes bypass the bin, so this drive is reported as having none.
         if (registry?.GetValue("NukeOnDelete") is int nuke && nuke != 0)
         {
@@ -61,7 +61,7 @@ public static class RecycleBin
         {
             // Without a MaxCapacity value, a 1,000,000,000,000-byte drive gets 40,000,000,000
             // bytes.
-            return (ulong)(driveInfo.TotalSize * Fraction);
+            return (ulong)(driveInfo.TotalSize * DefaultCapacityFraction);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -135,10 +135,10 @@ public static class RecycleBin
             : null;
     }
 
-    private const string Volume =
+    private const string VolumeKey =
         @"Software\Microsoft\Windows\CurrentVersion\Explorer\BitBucket\Volume\";
 
-    private const double Fraction = 0.04;
+    private const double DefaultCapacityFraction = 0.04;
 
     private const uint FoDelete = 0x3;
 

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Vites.Core;
 
 namespace Vites.Core;
 

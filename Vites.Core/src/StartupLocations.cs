@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
-using Vites.Core;
 
 namespace Vites.Core;
 

@@ -154,22 +154,19 @@ public sealed partial class SystemMetrics
         // Page counts convert with the system page size.
         ulong pageSize = (ulong)Environment.SystemPageSize;
         ulong used = 0, total = 0;
-        unsafe
+        fixed (byte* buffer = info)
         {
-            fixed (byte* buffer = info)
+            int offset = 0;
+            // Entries form a chain linked by NextEntryOffset, and an entry is read only if it
+            // fits entirely within the returned byte count.
+            while (offset + sizeof(NativeMethods.SystemPageFileInfo) <= count)
             {
-                int offset = 0;
-                // Entries form a chain linked by NextEntryOffset, and an entry is read only if it
-                // fits entirely within the returned byte count.
-                while (offset + sizeof(NativeMethods.SystemPageFileInfo) <= count)
-                {
-                    var entry = (NativeMethods.SystemPageFileInfo*)(buffer + offset);
-                    used += entry->TotalInUse * pageSize;
-                    total += entry->TotalSize * pageSize;
+                var entry = (NativeMethods.SystemPageFileInfo*)(buffer + offset);
+                used += entry->TotalInUse * pageSize;
+                total += entry->TotalSize * pageSize;
 
-                    if (entry->NextEntryOffset == 0) break;
-                    offset += (int)entry->NextEntryOffset;
-                }
+                if (entry->NextEntryOffset == 0) break;
+                offset += (int)entry->NextEntryOffset;
             }
         }
         return (used, total);
@@ -235,10 +232,10 @@ public sealed partial class SystemMetrics
             return new(0, 0, received, sent);
 
         // Counters reset on adapter reconnect; clamp rather than report a negative rate.
-        long rx = received >= last.Received ? (long)(received - last.Received) : 0;
-        long tx = sent >= last.Sent ? (long)(sent - last.Sent) : 0;
+        ulong rx = received >= last.Received ? received - last.Received : 0;
+        ulong tx = sent >= last.Sent ? sent - last.Sent : 0;
 
-        return new((ulong)rx / elapsed, (ulong)tx / elapsed, received, sent);
+        return new(rx / elapsed, tx / elapsed, received, sent);
     }
 
     public static unsafe CpuFrequency Frequency()
