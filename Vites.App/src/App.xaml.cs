@@ -51,20 +51,20 @@ public partial class App : Application
         };
         // The Local prefix scopes the mutex to this session, and the user name makes it one
         // instance per user. It is kept in a static field so it stays held while the app runs.
-        _single = new Mutex(true, @"Local\Vites." + Environment.UserName, out var coupling);
-        if (!coupling)
+        _single = new Mutex(true, @"Local\Vites." + Environment.UserName, out var createdNew);
+        if (!createdNew)
         {
             TrayIcon.SignalRunningInstance();
             Exit();
             return;
         }
-        var minator = argv.Contains("--tray");
+        var trayOnly = argv.Contains("--tray");
         try
         {
-            Kadran.Install(App.Current.Resources);
+            Kadran.Install(Resources);
             _window = new MainWindow(section, theme);
             // With --tray the window is still built but never activated.
-            if (!minator) _window.Activate();
+            if (!trayOnly) _window.Activate();
         }
         catch (Exception ex)
         {
@@ -90,9 +90,9 @@ internal static class CrashLog
         {
             // Any failure while logging is swallowed, so writing a crash never throws from an
             // exception handler.
-            var db = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vites");
-            Directory.CreateDirectory(db);
-            File.AppendAllText(Path.Combine(db, "crash.log"), $"{DateTime.Now:O}\n{ex}\n\n");
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vites");
+            Directory.CreateDirectory(folder);
+            File.AppendAllText(Path.Combine(folder, "crash.log"), $"{DateTime.Now:O}\n{ex}\n\n");
         }
         catch
         {

@@ -41,17 +41,17 @@ internal sealed class NavItem : Button
         _icon = K.Icon(glyph, 15, Theme.Kadran.Token.Muted);
         _title = K.Text(title, 13.5, Theme.Kadran.Token.Fg);
 
-        var tail = new Grid { ColumnSpacing = 12, Padding = new Thickness(12, 0, 10, 0) };
-        tail.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        tail.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        tail.Children.Add(_icon);
+        var row = new Grid { ColumnSpacing = 12, Padding = new Thickness(12, 0, 10, 0) };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.Children.Add(_icon);
         Grid.SetColumn(_title, 1);
-        tail.Children.Add(_title);
+        row.Children.Add(_title);
 
         // Both children share one cell. The indicator is added last so it draws over the content
         // at the left edge.
         var grid = new Grid();
-        grid.Children.Add(tail);
+        grid.Children.Add(row);
         grid.Children.Add(_indicator);
         Content = grid;
         // Applies the unselected style up front, so a new item never shows the default button

@@ -1,12 +1,11 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Velopack;
 using Microsoft.UI.Xaml.Media;
 using Vites.Core;
-using ProcessA = System.Diagnostics.Process;
-using ProcessError = System.ComponentModel.Win32Exception;
 
 namespace Vites.App;
 
@@ -60,7 +59,7 @@ internal static class Program
 
     private static void KillOthers(Func<string, bool> matches)
     {
-        foreach (var process in ProcessA.GetProcessesByName("Vites"))
+        foreach (var process in Process.GetProcessesByName("Vites"))
         {
             using (process)
             {
@@ -77,7 +76,7 @@ internal static class Program
                     // not exit.
                     process.WaitForExit(5000);
                 }
-                catch (Exception error) when (error is ProcessError or InvalidOperationException)
+                catch (Exception error) when (error is Win32Exception or InvalidOperationException)
                 {
                 }
             }

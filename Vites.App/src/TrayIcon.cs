@@ -12,7 +12,7 @@ internal sealed class TrayIcon : IDisposable
     /// <summary>
     /// Posted by a second launch. Proc answers it the same way as a left click on the icon.
     /// </summary>
-    public const uint ShowMessage = 0x8002; // WM_APP + 2
+    public const uint ShowMessage = WmApp + 2;
 
     private const uint WmApp = 0x8000;
     private const uint CallbackMessage = WmApp + 1;
@@ -32,6 +32,8 @@ internal sealed class TrayIcon : IDisposable
     private const uint NifInfo = 0x10;
     private const uint NifShowTip = 0x00000080;
     private const uint NiifInfo = 0x01; // Kullanıcı tarafından verilen balon simgesi değil, kendi "bilgi" simgesi.
+
+    private const uint LrLoadFromFile = 0x10;
 
     private const uint MfString = 0x0000;
     private const uint MfGrayed = 0x0001;
@@ -81,7 +83,7 @@ internal sealed class TrayIcon : IDisposable
         // A message-only window: it is never shown, and FindWindowExW with the same parent can
         // still find it.
         _hwnd = CreateWindowExW(0, WindowClass, "Vites", 0, 0, 0, 0, 0, new nint(-3), 0, instance, 0); // HWND_MESSAGE
-        _icon = LoadImageW(0, iconPath, 1, GetSystemMetrics(49), GetSystemMetrics(50), NifInfo); // SM_CXSMICON/CYSMICON
+        _icon = LoadImageW(0, iconPath, 1, GetSystemMetrics(49), GetSystemMetrics(50), LrLoadFromFile); // SM_CXSMICON/CYSMICON
         // Explorer broadcasts this message when it restarts. A return of 0 means registration
         // failed, and Proc checks for that.
         _taskbarCreated = RegisterWindowMessageW("TaskbarCreated");

@@ -31,9 +31,9 @@ sealed class CategoryRow : Grid
         _store = store;
         _check = new CheckBox
         {
-            MinWidth = 0, Padding = new Microsoft.UI.Xaml.Thickness(0),
+            MinWidth = 0, Padding = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Top,
-            Margin = new Microsoft.UI.Xaml.Thickness(0, 2, 0, 0),
+            Margin = new Thickness(0, 2, 0, 0),
         };
         _bytes = K.Text("", 13, Token.Fg, semibold: true);
         _bar = new MeterBar { Width = 90 };
@@ -42,10 +42,10 @@ sealed class CategoryRow : Grid
         _reveal = PageParts.Small("Göster");
 
         ColumnSpacing = 12;
-        Padding = new Microsoft.UI.Xaml.Thickness(8, 12, 8, 12);
+        Padding = new Thickness(8, 12, 8, 12);
         BorderBrush = Kadran.Brush(Token.Line);
         // The last row drops its bottom divider.
-        BorderThickness = new Microsoft.UI.Xaml.Thickness(0, 0, 0, last ? 0 : 1);
+        BorderThickness = new Thickness(0, 0, 0, last ? 0 : 1);
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(30) });
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -60,7 +60,7 @@ sealed class CategoryRow : Grid
 
         var icon = K.Icon(CleanupPage.Glyph(category.Icon), 20, safe ? Token.Accent : Token.Cyan);
         icon.VerticalAlignment = VerticalAlignment.Top;
-        icon.Margin = new Microsoft.UI.Xaml.Thickness(0, 2, 0, 0);
+        icon.Margin = new Thickness(0, 2, 0, 0);
         Grid.SetColumn(icon, 1);
         Children.Add(icon);
 
@@ -83,7 +83,7 @@ sealed class CategoryRow : Grid
         _count.HorizontalAlignment = HorizontalAlignment.Right;
         _ring.HorizontalAlignment = HorizontalAlignment.Right;
         _reveal.HorizontalAlignment = HorizontalAlignment.Right;
-        _reveal.Margin = new Microsoft.UI.Xaml.Thickness(0, 4, 0, 0);
+        _reveal.Margin = new Thickness(0, 4, 0, 0);
         _reveal.Click += (_, _) => Reveal();
         var amount = K.Stack(4, _ring, _bytes, _bar, _count, _reveal);
         Grid.SetColumn(amount, 3);

@@ -149,7 +149,7 @@ public sealed class CleanupPage : UserControl
         }
     }
 
-    private async System.Threading.Tasks.Task CleanAsync()
+    private async Task CleanAsync()
     {
         // Checked before the dialog, so an empty selection opens nothing.
         var count = _store.Selected.Count;

@@ -72,7 +72,7 @@ public sealed class DashboardPage : UserControl
         content.MaxWidth = 1400;
         // With horizontal scrolling disabled, the content is held to the viewport width, so the
         // adaptive grid wraps panels instead of growing sideways.
-        Content = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Disabled };
+        Content = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
 
         // Changes that arrive while the page is hidden are skipped. Setting IsActive to true calls
         // Update, so the page catches up with the latest snapshot when it is shown again.
@@ -423,7 +423,7 @@ public sealed class DashboardPage : UserControl
         _batteryChip.Set(b.IsCharging ? "şarj oluyor" : b.IsPluggedIn ? "fişe takılı" : "pilde", b.IsCharging ? Token.Ok : b.IsPluggedIn ? Token.Info : Token.Muted);
         // The under-20% colour takes precedence over charging, so a charging battery at 15% is
         // still lit red.
-        var lit = b.Percentage < 20 ? Token.Crit : b.IsCharging ? Token.Ok : Token.Fg;
+        var lit = b.Percentage < Alerts.BatteryFloor ? Token.Crit : b.IsCharging ? Token.Ok : Token.Fg;
         _batteryFill.Color = _ => lit;
         // The percent sign comes before the number in Turkish style, as in "%57".
         _batteryText.Text = "%" + b.Percentage.ToString(Inv);

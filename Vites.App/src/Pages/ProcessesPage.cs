@@ -132,7 +132,7 @@ public sealed partial class ProcessesPage : UserControl
     private void Reveal()
     {
         if ((Selected ?? _lastSelected)?.Process.Path is { Length: > 0 } path)
-            System.Diagnostics.Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true })?.Dispose();
+            Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true })?.Dispose();
     }
 
     private async Task TerminateAsync()

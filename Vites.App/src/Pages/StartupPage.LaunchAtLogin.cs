@@ -12,7 +12,7 @@ namespace Vites.App.Pages;
 /// </summary>
 public sealed class LaunchAtLoginCard : UserControl
 {
-    private readonly LaunchAtLogin _login = new(null);
+    private readonly LaunchAtLogin _login = new();
     private readonly ToggleSwitch _toggle = new() { OnContent = "", OffContent = "", MinWidth = 0 };
     private readonly TextBlock _detail = K.Text("", 11.5, Token.Muted);
     /// <summary>
@@ -45,7 +45,7 @@ public sealed class LaunchAtLoginCard : UserControl
         {
             // The choice is applied through App, and this card is redrawn later by Refresh.
             if (_updating) return;
-            ((App)Application.Current).SetLaunchAtLogin(_toggle.IsOn);
+            App.Current.SetLaunchAtLogin(_toggle.IsOn);
         };
 
         Content = K.Surface(grid, 16);

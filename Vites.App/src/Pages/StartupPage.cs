@@ -17,19 +17,19 @@ namespace Vites.App.Pages;
 public sealed class StartupPage : UserControl
 {
     private readonly StartupStore _store;
-    private readonly LaunchAtLoginCard _self;
+    private readonly LaunchAtLoginCard _loginCard;
     private readonly StackPanel _sections = new() { Spacing = 14 };
-    private readonly Controls.StatusChip _summary = new("taranıyor", Token.Muted);
+    private readonly StatusChip _summary = new("taranıyor", Token.Muted);
     private readonly Button _refresh = PageParts.Button("Yenile", "\uE72C", false);
     private readonly ProgressRing _progress = new() { IsActive = false, Width = 18, Height = 18 };
 
     /// <summary>
     /// The page does not own the store or the card; it only reads state from them and redraws them.
     /// </summary>
-    public StartupPage(StartupStore store, LaunchAtLoginCard self)
+    public StartupPage(StartupStore store, LaunchAtLoginCard loginCard)
     {
         _store = store;
-        _self = self;
+        _loginCard = loginCard;
 
         var taskManager = PageParts.Button("Görev Yöneticisi", "\uE8A7", false);
         ToolTipService.SetToolTip(taskManager, "Görev Yöneticisi'nin Başlangıç uygulamaları sekmesini açar");
@@ -44,7 +44,7 @@ public sealed class StartupPage : UserControl
             "Oturum açılınca ve Windows başlarken çalışan uygulamalar, görevler ve servisler.",
             _progress, _summary, _refresh, taskManager);
 
-        Content = PageParts.Page(Controls.K.Stack(18, header, _self, _sections), 1100);
+        Content = PageParts.Page(K.Stack(18, header, _loginCard, _sections), 1100);
 
         _store.Changed += Render;
         Loaded += (_, _) => _store.RefreshIfNeeded();
@@ -60,7 +60,7 @@ public sealed class StartupPage : UserControl
 
         // The card is re-read on every render so it matches the registry again after changes made
         // elsewhere.
-        _self.Refresh();
+        _loginCard.Refresh();
 
         // Until the first scan finishes, only the status chip changes and the sections are left as
         // they are.
@@ -78,7 +78,7 @@ public sealed class StartupPage : UserControl
         // from the latest scan.
         _sections.Children.Clear();
         if (_store.Error is { } error)
-            _sections.Children.Add(Controls.K.Surface(Controls.K.Text(error, 12.5, Token.Warn), 16));
+            _sections.Children.Add(K.Surface(K.Text(error, 12.5, Token.Warn), 16));
 
         foreach (var (title, detail, glyph, kinds, empty) in Groups)
         {
@@ -87,7 +87,7 @@ public sealed class StartupPage : UserControl
             // An empty group still gets its header with a count of 0, plus its empty message.
             if (rows.Count == 0)
             {
-                var text = Controls.K.Text(empty, 12.5, Token.Muted);
+                var text = K.Text(empty, 12.5, Token.Muted);
                 text.Margin = new Thickness(0, 6, 0, 2);
                 stack.Children.Add(text);
             }
@@ -98,12 +98,12 @@ public sealed class StartupPage : UserControl
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             head.Children.Add(PageParts.Section(title, detail));
-            var count = Controls.K.Label(rows.Count.ToString(), Token.Muted, 10);
+            var count = K.Label(rows.Count.ToString(), Token.Muted, 10);
             count.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetColumn(count, 1);
             head.Children.Add(count);
 
-            _sections.Children.Add(Controls.K.Surface(Controls.K.Stack(10, head, stack), 16));
+            _sections.Children.Add(K.Surface(K.Stack(10, head, stack), 16));
         }
     }
 
@@ -140,29 +140,29 @@ public sealed class StartupPage : UserControl
         // The fixed width keeps switches and lock icons lined up across rows of different lengths.
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
 
-        grid.Children.Add(Controls.K.Icon(glyph, 15, item.IsEnabled ? Token.Fg : Token.Faint));
+        grid.Children.Add(K.Icon(glyph, 15, item.IsEnabled ? Token.Fg : Token.Faint));
 
         var name = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        var title = Controls.K.Text(item.Name, 13, item.IsEnabled ? Token.Fg : Token.Faint, true);
+        var title = K.Text(item.Name, 13, item.IsEnabled ? Token.Fg : Token.Faint, true);
         title.MaxWidth = 380;
         name.Children.Add(title);
         if (item.IsRunning)
-            name.Children.Add(new Controls.StatusChip("çalışıyor", Token.Ok));
+            name.Children.Add(new StatusChip("çalışıyor", Token.Ok));
         if (!item.IsEnabled)
-            name.Children.Add(new Controls.StatusChip("kapalı", Token.Muted));
+            name.Children.Add(new StatusChip("kapalı", Token.Muted));
 
         // The shown path falls back from the executable path to the command, then to the location;
         // the tooltip always carries the kind, command and location.
         var path = item.ExecutablePath.Length > 0 ? item.ExecutablePath : item.Command;
         if (path.Length == 0) path = item.Location;
-        var location = Controls.K.Text(path, 11.5, Token.Muted);
+        var location = K.Text(path, 11.5, Token.Muted);
         location.TextTrimming = TextTrimming.CharacterEllipsis;
         ToolTipService.SetToolTip(location,
             $"{item.Kind.Title()}\n{item.Command}\n{item.Location}");
 
-        var detail = Controls.K.Stack(3, name, location);
+        var detail = K.Stack(3, name, location);
         if (item.Publisher is { Length: > 0 } publisher)
-            detail.Children.Add(Controls.K.Text(publisher, 11, Token.Muted));
+            detail.Children.Add(K.Text(publisher, 11, Token.Muted));
         Grid.SetColumn(detail, 1);
         grid.Children.Add(detail);
 
@@ -199,7 +199,7 @@ public sealed class StartupPage : UserControl
         }
         else
         {
-            var locked = Controls.K.Icon("\uE72E", 14, Token.Faint);
+            var locked = K.Icon("\uE72E", 14, Token.Faint);
             locked.HorizontalAlignment = HorizontalAlignment.Center;
             ToolTipService.SetToolTip(locked, "Yönetici izni gerekir; Vites yalnızca gösterir");
             Grid.SetColumn(locked, 3);

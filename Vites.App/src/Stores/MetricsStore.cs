@@ -51,8 +51,7 @@ public sealed class MetricsStore
     {
         try
         {
-            var hardware = await Task.Run(HardwareInfo.Current);
-            Hardware = hardware;
+            Hardware = await Task.Run(HardwareInfo.Current);
 
             // Taban sayaç ikinci ölçüm için gerekli; iki okuma arasında sayaç
             // çözünürlüğünün üstünde bir açıklık kalsın diye kısa bir bekleme.
@@ -76,8 +75,7 @@ public sealed class MetricsStore
     /// Pencere gizlenmişken ölçüm beş kat yavaşlar; <see cref="ProcessStore.SetActive"/> ile aynı duruş.
     /// </summary>
     /// <para>
-    /// Yerel etkinlik akışı; arayüz iş parçacığında çağrılır, burada kilit yok
-    /// (ARCHITECTURE §9.2).
+    /// Yerel etkinlik akışı; arayüz iş parçacığında çağrılır, burada kilit yok.
     /// </para>
     public void SetForeground(bool foreground)
     {

@@ -119,7 +119,7 @@ public sealed class ProcessRow : System.ComponentModel.INotifyPropertyChanged
         CpuText = p.CpuPercent.ToString("0.0", Turkish);
         // Clamped before the root so an out-of-range sample stays in 0..1: 25 % gives 0.5, 150 %
         // gives 1.0, and a negative reading gives 0.
-        CpuFraction = System.Math.Sqrt(System.Math.Clamp(p.CpuPercent, 0, 100) / 100);
+        CpuFraction = Math.Sqrt(Math.Clamp(p.CpuPercent, 0, 100) / 100);
         MemoryText = Format.Bytes(p.MemoryBytes);
         ThreadsText = p.ThreadCount.ToString(CultureInfo.InvariantCulture);
         PidText = p.Id.ToString(CultureInfo.InvariantCulture);
@@ -146,7 +146,7 @@ public sealed class ProcessRow : System.ComponentModel.INotifyPropertyChanged
     {
         // Equal values raise nothing, so only cells whose text or brush actually changed between
         // samples redraw.
-        if (System.Collections.Generic.EqualityComparer<TValue>.Default.Equals(field, value))
+        if (EqualityComparer<TValue>.Default.Equals(field, value))
         {
             return;
         }

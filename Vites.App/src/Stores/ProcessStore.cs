@@ -57,8 +57,7 @@ public sealed class ProcessStore
     /// Pencere görünürken örneklemeyi başlatır, gizliyken durdurur.
     /// </summary>
     /// <para>
-    /// Yerel etkinlik akışı; arayüz iş parçacığında çağrılır, burada kilit yok
-    /// (ARCHITECTURE §9.2).
+    /// Yerel etkinlik akışı; arayüz iş parçacığında çağrılır, burada kilit yok.
     /// </para>
     public async void SetActive(bool active)
     {
@@ -97,7 +96,7 @@ public sealed class ProcessStore
             _last = await Task.Run(_monitor.Sample);
             Apply();
         }
-        catch (Exception) { } // yeniden denenir; örnekleme ara ara patlayabiliyor (GECMİS 2026-05-10a)
+        catch (Exception) { } // yeniden denenir; örnekleme ara ara patlayabiliyor
         finally { _busy = false; }
     }
 

@@ -52,11 +52,10 @@ public sealed class StartupStore
         Changed?.Invoke();
         try
         {
-            var found = await Task.Run(_scanner.Scan);
-            Items = found;
+            Items = await Task.Run(_scanner.Scan);
             Error = null;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Items keep the previous list on failure, and only the error text is replaced.
             Error = "Başlangıç öğeleri okunamadı: " + ex.Message;
@@ -72,7 +71,7 @@ public sealed class StartupStore
     /// <summary>
     /// With no kinds given, nothing matches and the result is empty.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<StartupItem> Of(params StartupItemKind[] kinds) =>
+    public IEnumerable<StartupItem> Of(params StartupItemKind[] kinds) =>
         Items.Where(i => kinds.Contains(i.Kind));
 
     /// <remarks>
@@ -85,10 +84,10 @@ public sealed class StartupStore
         {
             _scanner.SetEnabled(item, enabled);
         }
-        catch (System.Exception ex) when (ex is StartupItemException
-                                               or System.IO.IOException
+        catch (Exception ex) when (ex is StartupItemException
+                                               or IOException
                                                or System.Security.SecurityException
-                                               or System.UnauthorizedAccessException)
+                                               or UnauthorizedAccessException)
         {
             return ex.Message;
         }

@@ -200,8 +200,7 @@ public sealed class GaugeSurface
         }
         foreach (var (at, r) in discs)
         {
-            var c = Map(at);
-            group.Children.Add(new EllipseGeometry { Center = c, RadiusX = r * Scale, RadiusY = r * Scale });
+            group.Children.Add(new EllipseGeometry { Center = Map(at), RadiusX = r * Scale, RadiusY = r * Scale });
         }
         _canvas.Children.Add(new Path { Data = group, Fill = brush });
     }

@@ -9,8 +9,6 @@ using Windows.UI.Text;
 
 namespace Vites.App.Controls.Gauges;
 
-using LSeries = System.Collections.Generic.IReadOnlyList<Windows.Foundation.Point>;
-
 /// <summary>
 /// A null Color leaves that zone unpainted. GaugeZones skips it and ColorAt returns null, so
 /// callers need their own fallback.
@@ -197,7 +195,7 @@ internal static class CrossLines
         // Each maximal same-colour run drawn as ONE stroke with caps — not one stroke per
         // mark: a per-mark rounded stroke caps each unit of a run, and units pitched
         // closer than the cap's diameter merge, which reads as a blocky bar.
-        var runs = new List<(Theme.Kadran.Token Color, List<LSeries> Lines)>();
+        var runs = new List<(Theme.Kadran.Token Color, List<IReadOnlyList<Point>> Lines)>();
         foreach (var value in values)
         {
             var half = length(value) / 2;
@@ -207,7 +205,7 @@ internal static class CrossLines
             // stroke. Values are drawn in the order given.
             if (runs.Count == 0 || runs[^1].Color != c)
             {
-                runs.Add((c, new List<LSeries>()));
+                runs.Add((c, new List<IReadOnlyList<Point>>()));
             }
 
             // The line is centred on the offset, with half its length on either side.
@@ -390,13 +388,13 @@ public sealed class GaugeNeedle : GaugePart
         // The pointer narrows from full width at the hub to a fifth of it at the tip, where a disc
         // of that half-width rounds it off. Width 6 gives 3 on each side at the hub and 1.2 at the
         // tip.
-        var tailHalfWidth = Width * 0.2;
-        var tailHalfWidth1 = GaugeMath.Polar(tailHalfWidth, angle - 90);
-        var tailHalfWidth2 = GaugeMath.Polar(tailHalfWidth, angle + 90);
+        var tipHalfWidth = Width * 0.2;
+        var tipHalfWidth1 = GaugeMath.Polar(tipHalfWidth, angle - 90);
+        var tipHalfWidth2 = GaugeMath.Polar(tipHalfWidth, angle + 90);
 
         // Filled shapes rather than strokes for the pointer and its counterweight.
-        s.Fill([new[] { Add(tip, tailHalfWidth1), Add(tip, tailHalfWidth2), halfWidthEnd, halfWidth }],
-            [(tip, tailHalfWidth)], Theme.Kadran.Brush(Color));
+        s.Fill([new[] { Add(tip, tipHalfWidth1), Add(tip, tipHalfWidth2), halfWidthEnd, halfWidth }],
+            [(tip, tipHalfWidth)], Theme.Kadran.Brush(Color));
         if (Tail > 0)
         {
             // The counterweight narrows from full width at the hub to 0.6 of it at its end.
@@ -501,9 +499,9 @@ public sealed class LinearMeter : Grid
     {
         // This is the bottom margin for whatever sits under the bar: 40 with labels, 18 with ticks
         // only, otherwise half the thickness plus 4 (9 for a thickness of 10).
-        var reading = labels > 0 ? 40 : ticks ? 18 : thickness / 2 + 4;
+        var bottom = labels > 0 ? 40 : ticks ? 18 : thickness / 2 + 4;
         _gauge = Gauge.Bar(0, 100, false, length,
-            new Thickness(thickness / 2, thickness / 2 + 4, thickness / 2, reading));
+            new Thickness(thickness / 2, thickness / 2 + 4, thickness / 2, bottom));
         _gauge.Parts.Add(new GaugeTrack { Width = thickness, RoundCap = labels == 0 });
         _arc = new GaugeArc { Width = thickness, RoundCap = labels == 0 };
         _gauge.Parts.Add(_arc);
